@@ -37,6 +37,7 @@ namespace ObmeRia
             _daysToKeep = 7;
             WriterLock = new Object();
             _logLevel = LogLevels.Warning;
+            SetDebugLevel();
             _moduleName = "";
             FileSizeLimit = 5000000;
             AntLines = new string[10];
