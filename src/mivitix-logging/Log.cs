@@ -522,10 +522,10 @@ namespace ObmeRia
         {
             string commonAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             ProcessModule executable = Process.GetCurrentProcess().MainModule;
-            string exePath = Path.GetDirectoryName(executable.FileName);
-            string authorName = Path.GetFileName(exePath);
+            string exeFolder = Path.GetDirectoryName(executable.FileName);
+            string exeFolderName = Path.GetFileName(exeFolder);
             string companyFolder = Path.Combine(commonAppDataFolder, "Fabrikam");
-            companyFolder = Path.Combine(companyFolder, authorName);
+            companyFolder = Path.Combine(companyFolder, exeFolderName);
             string logFolder = "_logs";
             if (!string.IsNullOrEmpty(ModuleName))
                 logFolder = ModuleName + "_logs";
